@@ -413,7 +413,7 @@ namespace StickCloud.Misc {
                 // Inform parent from sync mode change
                 if (parent != null) {
                     // Ancestors re-derive their mode from their children's current user modes,
-                    // walking up only while something changes.
+                    // walking up to the root.
                     parent.setParentSyncMode();
                 }
             }
@@ -424,8 +424,6 @@ namespace StickCloud.Misc {
 
             // NoSync should not be changed
             if (defaultSyncMode == SyncMode.NoSync) return;
-
-            bool changed = (newMode != userdefinedSyncMode);
 
             // Set user-defined mode
             if (newMode == SyncMode.DefaultSync) {
@@ -439,28 +437,24 @@ namespace StickCloud.Misc {
                 child.setChildrenSyncMode(newMode);
             }
 
-            if (changed) updateSize();
+            // A child's size and counts can change even where this folder's mode does not.
+            updateSize();
+            updateCounts();
         }
 
         // Change children sync mode by parents call
         private void setParentSyncMode() {
             // This derives the mode from the children's user-defined modes, so mixed user choices
             // make this folder DefaultSync.
-            SyncMode newDefault = getDefaultFolderSync();
-            bool changed = (newDefault != userdefinedSyncMode);
+            userdefinedSyncMode = getDefaultFolderSync();
 
-            // If the parent still demand a specific child state, then we already know the mode and
-            // It doesnt need to be changed
-            if (changed) {
+            // Sizes and counts follow the child's change even where this folder's mode stays.
+            updateSize();
+            updateCounts();
 
-                userdefinedSyncMode = newDefault;
-
-                updateSize();
-
-                // Inform parent from sync mode change
-                if (parent != null) {
-                    parent.setParentSyncMode();
-                }
+            // Inform parent from sync mode change
+            if (parent != null) {
+                parent.setParentSyncMode();
             }
         }
 

@@ -38,20 +38,19 @@ namespace StickCloud.Misc
             }
         }
         /// <summary>
-        /// The comparisons are strict and the milliseconds part is always present. For example,
-        /// 125,500 gives 2 minutes, 5 seconds and 500 milliseconds, each followed by its
-        /// caller-supplied unit.
+        /// The milliseconds part is always present. For example, 125,500 gives 2 minutes, 5
+        /// seconds and 500 milliseconds, each followed by its caller-supplied unit.
         /// </summary>
         public static string DurationToString(long duration, String milliseconds, String seconds, String minutes)
         {
             long minutesInMillis = 60000;
             long secondsInMillis = 1000;
             string r = "";
-            if (duration > minutesInMillis)
+            if (duration >= minutesInMillis)
             {
                 r += (duration / minutesInMillis +  minutes);
             }
-            if (duration > secondsInMillis)
+            if (duration >= secondsInMillis)
             {
                 r += (r.Length > 0 ? " " : "") + ((duration % minutesInMillis) / secondsInMillis + seconds);
             }
