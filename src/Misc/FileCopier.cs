@@ -85,6 +85,8 @@ namespace StickCloud.Misc
                     write.Close();
 
                     transferRateCalculator.Finish(sourceFile.FullName);
+                    // Sampling stops until the next file; the observer thread lives on.
+                    fileObserver.SetFiles(null, null);
                 }
                 // Timestamps are copied after the write stream is closed, so the copy's own writes
                 // do not overwrite them.

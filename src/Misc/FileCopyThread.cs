@@ -61,8 +61,6 @@ namespace StickCloud.Misc
                     stopwatch.Start();
                     sync(syncFileTree);
                     stopwatch.Stop();
-                    // This ends the copier's observer thread after every sync.
-                    fileCopier.Stop();
                     copyingComplete(transferRateCalculator.GetTransferredSize(), stopwatch.ElapsedMilliseconds);
                 }
             }

@@ -110,6 +110,8 @@ namespace StickCloud {
             MessageBoxResult r = MessageBox.Show("Do you really want to delete " + this.children.ElementAt<SynchronizationTab>(selectedIndex).GetName() + "?", "Delete Synchronizer", MessageBoxButton.YesNo);
             if (r == MessageBoxResult.Yes)
             {
+                // The tab's threads are stopped, as OnClosing stops the others.
+                this.children.ElementAt<SynchronizationTab>(selectedIndex).Close();
                 // Removed at the same index from both lists to keep them aligned.
                 this.SyncTabs.Items.RemoveAt(selectedIndex);
                 this.children.RemoveAt(selectedIndex);

@@ -88,7 +88,7 @@ namespace StickCloud.XAML.Controls{
         // "several matches" case from the "not found" case.
         img.Source = new BitmapImage(new Uri(VOLUME_WARNING, UriKind.RelativeOrAbsolute));
         if(StickCloud.Misc.Misc.IsVolumeAttached(volume)){
-          img.ToolTip = new System.Windows.Controls.ToolTip{Content="The volume '" + volume + "' could not be unambiguously assigned, because its name exists multiple times: " + ", " + Misc.Misc.GetVolumeRoots(volume)};
+          img.ToolTip = new System.Windows.Controls.ToolTip{Content="The volume '" + volume + "' could not be unambiguously assigned, because its name exists multiple times: " + String.Join(", ", Misc.Misc.GetVolumeRoots(volume))};
         } else {
           img.ToolTip = new System.Windows.Controls.ToolTip{Content="The volume '" + volume + "' could not be found."};
         }
