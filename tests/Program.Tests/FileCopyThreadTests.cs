@@ -18,9 +18,9 @@ namespace StickCloud.Tests
                 folder.Write(folder.Target, "gone.txt", 3);
                 folder.Write(folder.Target, Path.Combine("gonedir", "inner.txt"), 5);
                 folder.Write(folder.Target, Path.Combine("keep", "kept.txt"), 7);
-                DateTime written = new DateTime(2020, 5, 1);
-                folder.Write(folder.Source, Path.Combine("same", "same.txt"), 11, written);
-                folder.Write(folder.Target, Path.Combine("same", "same.txt"), 11, written);
+                DateTime sameTime = new DateTime(2020, 5, 1);
+                folder.Write(folder.Source, Path.Combine("same", "same.txt"), 11, sameTime);
+                folder.Write(folder.Target, Path.Combine("same", "same.txt"), 11, sameTime);
                 IterativeSyncFileTree tree = new IterativeSyncFileTree();
                 tree.Create(folder.Source, folder.Target, (text) => { }, (sft) => { });
                 tree.SetSyncMode(SyncMode.SourceToTarget);
@@ -28,7 +28,7 @@ namespace StickCloud.Tests
 
                 List<long> completed = new List<long>();
                 ManualResetEventSlim done = new ManualResetEventSlim();
-                FileCopyThread fileCopyThread = new FileCopyThread((name, written2, size) => { }, (total, transferred) => { },
+                FileCopyThread fileCopyThread = new FileCopyThread((name, written, size) => { }, (total, transferred) => { },
                     (size, time) => { completed.Add(size); done.Set(); }, (rate, transferred, total) => { });
                 Thread thread = new Thread(new ThreadStart(fileCopyThread.DoWork));
                 thread.Start();

@@ -18,6 +18,7 @@ namespace StickCloud.Tests
                 FileInfo target = new FileInfo(folder.Write(folder.Target, "big.bin", 400));
                 TransferRateCalculator calculator = new TransferRateCalculator(1000);
                 calculator.Add(new TransferData(source.FullName, 1000));
+                // With no time elapsed the file's rate would count as zero.
                 Thread.Sleep(20);
                 FileObserver observer = new FileObserver(calculator);
                 string reportedName = null;
