@@ -406,9 +406,8 @@ namespace StickCloud.Misc {
                     userdefinedSyncMode = syncMode;
                 }
 
-                // Apply mode recursively
+                // Apply mode recursively; this also refreshes this node's size and counts.
                 setChildrenSyncMode(syncMode);
-                updateSize();
 
                 // Inform parent from sync mode change
                 if (parent != null) {
