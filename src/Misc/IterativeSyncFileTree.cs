@@ -64,6 +64,8 @@ namespace StickCloud.Misc {
                 // The root has no parent, so mode changes stop propagating here.
                 parent = null;
                 hasSyncMode = false;
+                // A rescan on this instance starts from an empty tree.
+                children.Clear();
 
                 // Init stack structure for iterative algorithm
                 Stack<IterativeSyncFileTree> pTreesLeft1 = new Stack<IterativeSyncFileTree>();
@@ -92,10 +94,19 @@ namespace StickCloud.Misc {
 
                     // A missing directory, such as a counterpart built by getOtherFile, yields
                     // empty lists. One-sided folders are still walked through their existing side.
-                    IEnumerable<DirectoryInfo> sourceDirs = (curSource.Exists ? curSource.EnumerateDirectories() : new List<DirectoryInfo>());
-                    IEnumerable<DirectoryInfo> targetDirs = (curTarget.Exists ? curTarget.EnumerateDirectories() : new List<DirectoryInfo>());
-                    IEnumerable<FileInfo> sourceFiles = (curSource.Exists ? curSource.EnumerateFiles() : new List<FileInfo>());
-                    IEnumerable<FileInfo> targetFiles = (curTarget.Exists ? curTarget.EnumerateFiles() : new List<FileInfo>());
+                    // A folder that one side denies reading is logged and left without children
+                    // on both sides.
+                    IEnumerable<DirectoryInfo> sourceDirs, targetDirs;
+                    IEnumerable<FileInfo> sourceFiles, targetFiles;
+                    try {
+                        sourceDirs = (curSource.Exists ? curSource.EnumerateDirectories().ToList() : new List<DirectoryInfo>());
+                        targetDirs = (curTarget.Exists ? curTarget.EnumerateDirectories().ToList() : new List<DirectoryInfo>());
+                        sourceFiles = (curSource.Exists ? curSource.EnumerateFiles().ToList() : new List<FileInfo>());
+                        targetFiles = (curTarget.Exists ? curTarget.EnumerateFiles().ToList() : new List<FileInfo>());
+                    } catch (UnauthorizedAccessException) {
+                        logString += "Could not read directory: " + curSource.FullName + "\r\n";
+                        continue;
+                    }
 
                     // Walkthrough all source directories
                     foreach (DirectoryInfo sDir in sourceDirs.Reverse()) {
@@ -181,6 +192,12 @@ namespace StickCloud.Misc {
 
                         // Source and Target
                         if (pTrees[0] != null && pTrees[1] != null) {
+                            // A file on one side and a folder on the other can't be paired. That
+                            // entry is logged and skipped.
+                            if (pTrees[0].GetType() != pTrees[1].GetType()) {
+                                logString += "Could not pair file and directory: " + pTrees[0].FullName + "\r\n";
+                                continue;
+                            }
                             rPath = pTrees[0].FullName.Substring(sourceDirStringLength);
                             child = new IterativeSyncFileTree(pTrees[0], pTrees[1], currentFile);
                         }
@@ -307,8 +324,8 @@ namespace StickCloud.Misc {
             }
 
             else {
-                // A name that is a file on one side and a folder on the other reaches this throw,
-                // and the exception leaves Create.
+                // Create skips a name that is a file on one side and a folder on the other, so
+                // it never reaches this throw.
                 throw new Exception("A SyncFileTree contains either two directories or two files");
             }
         }

@@ -24,8 +24,11 @@ namespace StickCloud.Misc
 
         public static SyncFileTree Create(string source, string target, Action<string> onPathChanged)
         {
-            DirectoryInfo src = new DirectoryInfo(source);
-            DirectoryInfo dst = new DirectoryInfo(target);
+            // Both roots end in a separator, as a drive root does, so that the relative keys of
+            // the two sides match.
+            char separator = Path.DirectorySeparatorChar;
+            DirectoryInfo src = new DirectoryInfo(source.TrimEnd(separator, Path.AltDirectorySeparatorChar) + separator);
+            DirectoryInfo dst = new DirectoryInfo(target.TrimEnd(separator, Path.AltDirectorySeparatorChar) + separator);
 
             return new SyncFileTree(src, src, dst, dst, onPathChanged);
         }
@@ -39,8 +42,9 @@ namespace StickCloud.Misc
                 target = (DirectoryInfo)targetPath;
 
                 // Relative keys are cut from FullName at the root's length. For example, root
-                // "C:\Data" and "C:\Data\a\b.txt" give "\a\b.txt". Source and target keys match
-                // because each side is cut at its own root's length.
+                // "C:\Data\" and "C:\Data\a\b.txt" give "a\b.txt". Source and target keys match
+                // because each side is cut at its own root's length, and both roots end in a
+                // separator.
                 int sourcePathStart = sourceRoot.FullName.Length;
                 
                 // Reports each visited directory relative to the source root, before its children
@@ -99,12 +103,15 @@ namespace StickCloud.Misc
 
                 // A missing side gets an object of the same kind for the mirrored path, so each
                 // child still holds two of one kind. A directory on one side and a file of the
-                // same name on the other reach the child constructor with mixed kinds, and it
-                // throws.
+                // same name on the other can't be paired, and that name is skipped.
                 foreach (FileSystemInfo[] fsi in fsis.Values)
                 {
                     if (fsi[0] != null && fsi[1] != null)
                     {
+                        if (fsi[0].GetType() != fsi[1].GetType())
+                        {
+                            continue;
+                        }
                         children.Add(fsi[0].FullName.Substring(sourcePathStart), new SyncFileTree(sourceRoot, fsi[0], targetRoot, fsi[1], onPathChanged));
                     }
                     else if (fsi[0] == null)

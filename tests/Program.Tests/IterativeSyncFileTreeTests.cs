@@ -53,6 +53,36 @@ namespace StickCloud.Tests
                 Assert.Equal(5 + 7 + 13 + 19 + 23, tree.GetSize());
                 Assert.Contains("Scanning sub", progress);
                 Assert.Same(tree, Assert.Single(completed));
+
+                tree.Create(folder.Source, folder.Target, progress.Add, completed.Add);
+
+                Assert.Equal(6, tree.GetChildren().Count);
+                Assert.Equal(5, tree.GetFileCount());
+            }
+        }
+
+        [Fact]
+        public void AFileAndAFolderOfOneNameAreLeftOut()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                folder.Write(folder.Source, Path.Combine("clash", "inner.txt"), 3);
+                folder.Write(folder.Target, "clash", 5);
+                folder.Write(folder.Source, "alike.txt", 7, Written);
+                folder.Write(folder.Target, "alike.txt", 7, Written);
+                List<IterativeSyncFileTree> completed = new List<IterativeSyncFileTree>();
+
+                IterativeSyncFileTree tree = analyze(folder, new List<string>(), completed);
+
+                Assert.Equal(new[] { "alike.txt" }, tree.GetChildren().Keys);
+                Assert.Same(tree, Assert.Single(completed));
+
+                // The older tree, with the source root given without its trailing separator.
+                SyncFileTree older = SyncFileTree.Create(folder.Source.TrimEnd(Path.DirectorySeparatorChar), folder.Target, (path) => { });
+
+                SyncFileTree alike = Assert.Single(older.GetChildren().Values);
+                Assert.True(alike.SourceExists() && alike.TagetExists());
+                Assert.Equal(SyncMode.NoSync, older.GetSyncMode());
             }
         }
 
