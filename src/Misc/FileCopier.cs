@@ -71,7 +71,8 @@ namespace StickCloud.Misc
                             read.CopyTo(write);
                             error = true;
                         }
-                        catch (OutOfMemoryException e)
+                        // A full drive fails the write with an IOException.
+                        catch (IOException e)
                         {
                             MessageBoxResult ret = MessageBox.Show("Not enough memory available. Please free some space on the following drive: " + System.IO.Path.GetPathRoot(DestFile.FullName) + "\nTry again?", "Error", MessageBoxButton.YesNo);
                             if (ret == MessageBoxResult.No)
@@ -84,9 +85,10 @@ namespace StickCloud.Misc
                     
                     write.Close();
 
-                    transferRateCalculator.Finish(sourceFile.FullName);
-                    // Sampling stops until the next file; the observer thread lives on.
+                    // Sampling stops until the next file; the observer thread lives on. It stops
+                    // before Finish takes the file off the pending list that the observer reads.
                     fileObserver.SetFiles(null, null);
+                    transferRateCalculator.Finish(sourceFile.FullName);
                 }
                 // Timestamps are copied after the write stream is closed, so the copy's own writes
                 // do not overwrite them.

@@ -14,6 +14,11 @@ namespace StickCloud.Misc
     {
         IterativeSyncFileTree syncFileTree;
         bool shouldStop;
+        /// <summary>
+        /// Set by RequestSync and cleared when the worker takes the request, so a request made
+        /// while the worker is not waiting is kept.
+        /// </summary>
+        bool syncRequested;
         Object thisLock;
         FileCopier fileCopier;
         Action<String, long, long> fileTransferChanged;
@@ -48,12 +53,14 @@ namespace StickCloud.Misc
                 // running sync returns.
                 lock (thisLock)
                 {
-                    // Wait releases the lock until a pulse arrives. A pulse sent while this thread
-                    // is not waiting is not kept.
-                    Monitor.Wait(thisLock);
+                    // Wait releases the lock until a pulse arrives. A request or Stop made while
+                    // this thread is not waiting is seen here without one.
+                    while (!syncRequested && !shouldStop)
+                        Monitor.Wait(thisLock);
                     // Checked after waking, so a Stop pulse does not start a sync.
                     if (shouldStop)
                         break;
+                    syncRequested = false;
 
                     // Kept in this.size as the denominator for progressChanged.
                     size = syncFileTree.GetSize();
@@ -99,10 +106,14 @@ namespace StickCloud.Misc
                     {
                         try
                         {
-                            // Delete(true) removes the contents as well. A missing directory is
-                            // ignored and the children are still visited.
+                            // Delete(true) removes the contents as well. A missing or denied
+                            // directory is ignored and the children are still visited.
                             target.Delete(true);
                             skipChilds = true;
+                        }
+                        catch (UnauthorizedAccessException e)
+                        {
+
                         }
                         catch (DirectoryNotFoundException e)
                         {
@@ -150,6 +161,10 @@ namespace StickCloud.Misc
                         try
                         {
                             target.Delete();
+                        }
+                        catch (UnauthorizedAccessException e)
+                        {
+
                         }
                         catch (DirectoryNotFoundException e)
                         {
@@ -210,6 +225,7 @@ namespace StickCloud.Misc
             lock (thisLock)
             {
                 syncFileTree = sft;
+                syncRequested = true;
                 transferRateCalculator.Reset(sft.GetSize());
                 Monitor.PulseAll(thisLock);
             }

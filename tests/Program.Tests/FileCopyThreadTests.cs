@@ -31,14 +31,10 @@ namespace StickCloud.Tests
                 FileCopyThread fileCopyThread = new FileCopyThread((name, written, size) => { }, (total, transferred) => { },
                     (size, time) => { completed.Add(size); done.Set(); }, (rate, transferred, total) => { });
                 Thread thread = new Thread(new ThreadStart(fileCopyThread.DoWork));
-                thread.Start();
-                // A pulse is not kept, so the request waits until the worker waits for it.
-                while (thread.ThreadState != ThreadState.WaitSleepJoin)
-                {
-                    Thread.Sleep(10);
-                }
 
+                // Requested before the worker has begun to wait.
                 fileCopyThread.RequestSync(tree);
+                thread.Start();
 
                 Assert.True(done.Wait(10000));
                 Assert.Equal(new long[] { 0 }, completed);

@@ -69,6 +69,10 @@ namespace StickCloud.Tests
             Assert.InRange(calculator.GetBalancedTransferRate(500, 0, "a"), 3590000, 3600000);
             calculator.Finish("a");
             Assert.Equal(20000500, calculator.GetTransferredSize());
+            Assert.Equal(0, calculator.GetRemainingTime());
+            TransferData again = new TransferData("a", 500);
+            calculator.Add(again);
+            Assert.Same(again, calculator.ElementByPath("a"));
         }
 
         [Fact]

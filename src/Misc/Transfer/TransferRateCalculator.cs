@@ -326,9 +326,14 @@ namespace StickCloud.Misc.Transfer
             return this.transferredSize;
         }
 
+        /// <summary>
+        /// Moves the file from the pending list to the finished ones.
+        /// </summary>
         public void Finish(string path)
         {
-            this.Add(this.ElementByPath(path).Finish());
+            TransferData transferData = this.ElementByPath(path);
+            this.pendingTransferData.Remove(transferData);
+            this.Add(transferData.Finish());
         }
 
         public void Reset(long totalSize)
@@ -343,8 +348,8 @@ namespace StickCloud.Misc.Transfer
         }
 
         /// <summary>
-        /// The comparison is ordinal and case-sensitive. A path added twice always resolves to its
-        /// earlier entry.
+        /// The comparison is ordinal and case-sensitive. A path added twice while still pending
+        /// resolves to its earlier entry.
         /// </summary>
         public TransferData ElementByPath(string path)
         {
