@@ -53,6 +53,8 @@ namespace StickCloud.Misc
 
             DialogResult dialogResult = form.ShowDialog();
             value = textBox.Text;
+            // ShowDialog only hides the form, so it is released here.
+            form.Dispose();
             return dialogResult;
         }
     }

@@ -67,9 +67,17 @@ namespace StickCloud.Misc
         }
         public static string GetDeviceName(string path)
         {
-            DriveInfo d = new DriveInfo(Path.GetPathRoot(path));
-            // A drive that is not ready yields "Unknown".
-            return d.IsReady ? d.VolumeLabel : "Unknown";
+            try
+            {
+                DriveInfo d = new DriveInfo(Path.GetPathRoot(path));
+                // A drive that is not ready yields "Unknown".
+                return d.IsReady ? d.VolumeLabel : "Unknown";
+            }
+            catch (ArgumentException)
+            {
+                // So does a path without a drive, as while a folder is being typed.
+                return "Unknown";
+            }
         }
         /// <summary>
         /// True only when exactly one ready drive has this label. The label match is ordinal, so it

@@ -36,14 +36,15 @@ namespace StickCloud {
             this.children = new List<SynchronizationTab>();
             this.initConfig();
             this.driveObserver = new DriveObserver();
-            // On any drive change, every tab refreshes its volume information.
-            this.driveObserver.setDriveChangeAction((a) =>
+            // On any drive change, every tab refreshes its volume information. The refresh runs on
+            // the UI thread, which owns the tabs and the list that Add and Delete change.
+            this.driveObserver.setDriveChangeAction((a) => this.Dispatcher.BeginInvoke(new Action(() =>
             {
                 foreach(SynchronizationTab st in children)
                 {
                     st.UpdateVolumeInformation();
                 }
-            });
+            })));
         }
 
         private void initConfig()
@@ -246,7 +247,7 @@ namespace StickCloud {
                             break;
                         //Left & Top
                         case 1:
-                            rgx = new System.Text.RegularExpressions.Regex(@"(\d+)\|(\d+)");
+                            rgx = new System.Text.RegularExpressions.Regex(@"(-?\d+)\|(-?\d+)");
                             match = rgx.Match(sr.ReadLine());
                             if (match.Success)
                             {

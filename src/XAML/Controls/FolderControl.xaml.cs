@@ -212,7 +212,8 @@ namespace StickCloud.XAML.Controls{
     /// <summary>This method refreshes names and sizes of child elements.</summary>
     private void refreshChildren(){
       synchronizationControl.SetSyncMode(sft.GetSyncMode());
-      ChildrenCountLabel.Text = (sft.GetFolderCount() + sft.GetFileCount()).ToString();
+      // A file row keeps the blank count that the constructor gave it.
+      ChildrenCountLabel.Text = sft.IsDirectory() ? (sft.GetFolderCount() + sft.GetFileCount()).ToString() : "";
       ChildrenSizeLabel.Text = StickCloud.Misc.Misc.SizeToString(sft.GetSize(), 2);
       // Refresh the folder contents classes
       foreach(FolderControl child in children){
@@ -225,7 +226,7 @@ namespace StickCloud.XAML.Controls{
     /// <summary>This method refreshes names and sizes of its parent, the parent's parent etc.</summary>
     private void refreshParent(){
       GetSynchronizationControl().SetSyncMode(sft.GetSyncMode());
-      ChildrenCountLabel.Text = (sft.GetFolderCount() + sft.GetFileCount()).ToString();
+      ChildrenCountLabel.Text = sft.IsDirectory() ? (sft.GetFolderCount() + sft.GetFileCount()).ToString() : "";
       ChildrenSizeLabel.Text = StickCloud.Misc.Misc.SizeToString(sft.GetSize(), 2);
       // The root control has a null parent, which ends the recursion.
       if(parent != null){

@@ -115,7 +115,7 @@ namespace StickCloud.XAML.Controls{
       // Create tree traversation thread
       iterativeSyncFileTree = new IterativeSyncFileTree();
       // This placeholder thread is never started. IsAlive is therefore false, and the first
-      // Analyze click does not wait.
+      // Analyze click is not ignored.
       iterativeSyncFileTreeThread = new Thread(new ThreadStart(() => { }));
       // Initialize the object and set the key event for the textboxes
       thisLock = new Object();
@@ -207,12 +207,11 @@ namespace StickCloud.XAML.Controls{
 
   /// <summary>This method triggers the traversion thread, which compares source and target trees and visualizes them.</summary>
   private void AnalyzeButtonClick(object sender, RoutedEventArgs e){
-    // Wait for the possibly running thread.
     lock(thisLock){
-      // Only one scan may build a tree at a time. While the previous scan thread is alive, this
-      // blocks on thisLock and re-checks after every pulse.
-      while (iterativeSyncFileTreeThread.IsAlive)
-        System.Threading.Monitor.Wait(thisLock);
+      // Only one scan may build a tree at a time. While the previous scan thread is alive, the
+      // click is ignored: that thread waits for this UI thread in Dispatcher.Invoke.
+      if (iterativeSyncFileTreeThread.IsAlive)
+        return;
       // Create new objects and start the new thread.
       source = localFolderTextblock.Text;
       target = stickFolderTextblock.Text;
@@ -245,8 +244,6 @@ namespace StickCloud.XAML.Controls{
         setScanDuration(sw.ElapsedMilliseconds);
       }));
       iterativeSyncFileTreeThread.Start();
-      // Wakes any other handler waiting on thisLock, so it re-checks IsAlive.
-      System.Threading.Monitor.PulseAll(thisLock);
     }
   }
 
@@ -266,7 +263,7 @@ namespace StickCloud.XAML.Controls{
 
   /// <summary>
   /// This method triggers the transfer thread.
-  /// It will do nothing, if there's already another instance is running.
+  /// If another sync is running, it waits for that one to end and then syncs again.
   /// </summary>
   private void SynchronizeButtonClick(object sender, RoutedEventArgs e){
     // Sends whatever tree is current. Before any analysis, this is the empty tree created in init.
@@ -300,7 +297,7 @@ namespace StickCloud.XAML.Controls{
   public void setFileProgress(string fileName, long transferred, long size){
     // Clamped to 0..100, and a size of zero gives 0. For example, 512 of 2048 bytes gives 25.
     double percentage = size == 0 ? 0 : (transferred < size ? System.Convert.ToDouble(transferred) * 100 / size : 100);
-    this.Dispatcher.Invoke(DispatcherPriority.Normal,
+    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                            new Action(() => {
                              ProgressFileTextBlock.Text = "Copying " + fileName + "(" + Math.Round(percentage, 1) + "%, " + StickCloud.Misc.Misc.SizeToString(transferred, 2) + "/" + StickCloud.Misc.Misc.SizeToString(size, 2)+ ")";
                              ProgressFile.Value = percentage;
@@ -313,7 +310,7 @@ namespace StickCloud.XAML.Controls{
     // Same clamping as per file. For example, 300 of 1200 bytes gives 25, and a total of zero
     // gives 0.
     double percentage = totalSize == 0 ? 0 : (transferredSize < totalSize ? (100.0) * transferredSize / totalSize : 100);
-    this.Dispatcher.Invoke(DispatcherPriority.Normal,
+    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                            new Action(() => {
                              ProgressAlltextBlock.Text = Math.Round(percentage, 1) + "%";
                              ProgressAllTransfertextBlock.Text = Misc.Misc.SizeToString(transferredSize, 2) + "/" + Misc.Misc.SizeToString(totalSize, 2);
@@ -326,7 +323,7 @@ namespace StickCloud.XAML.Controls{
   /// <param name="size">The size of all files transferred.</param>
   /// <param name="time">The total time, so the transfer rate can be calculated.</param>
   public void setSynchronizationComplete(long size, long time){
-    this.Dispatcher.Invoke(DispatcherPriority.Normal,
+    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                            new Action(() => {
                              ProgressFileTextBlock.Text = "All files have been synchronized.";
                              ProgressFile.Value = 100;
@@ -346,7 +343,7 @@ namespace StickCloud.XAML.Controls{
   /// <param name="transferredSize">The already transferred size.</param>
   /// <param name="totalSize">The total amount of data to be transferred.</param>
   private void transferRateChanged(double rate, long transferredSize, long totalSize){
-    this.Dispatcher.Invoke(DispatcherPriority.Normal,
+    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                            new Action(() => {
                              // The rate is truncated to whole bytes per second before formatting.
                              ProgressAllTransferRatetextBlock.Text = Misc.Misc.SizeToString((long)rate, 2) + "/s";
