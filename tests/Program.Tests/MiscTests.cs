@@ -29,5 +29,11 @@ namespace StickCloud.Tests
             Assert.Equal("1min 0s 0ms", Misc.Misc.DurationToString(60000, "ms", "s", "min"));
             Assert.Equal("2min 5s 500ms", Misc.Misc.DurationToString(125500, "ms", "s", "min"));
         }
+
+        [Fact]
+        public void APathWithoutADriveHasAnUnknownDevice()
+        {
+            Assert.Equal("Unknown", Misc.Misc.GetDeviceName("folder"));
+        }
     }
 }
