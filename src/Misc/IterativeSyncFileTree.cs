@@ -372,7 +372,7 @@ namespace StickCloud.Misc {
         public bool SourceExists() {
             return source.Exists;
         }
-        public bool TagetExists() {
+        public bool TargetExists() {
             return target.Exists;
         }
         public FileSystemInfo GetSource() {

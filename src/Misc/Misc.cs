@@ -113,7 +113,7 @@ namespace StickCloud.Misc
         /// Returns true when the parts after the root are equal, as with "E:\a\b" and "F:\a\b". The
         /// comparison is case-sensitive. It returns false when GetPathRoot rejects either path.
         /// </summary>
-        public static bool PathChangedExceptRoot(string path1, string path2)
+        public static bool PathEqualsExceptRoot(string path1, string path2)
         {
             try
             {

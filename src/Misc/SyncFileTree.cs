@@ -184,7 +184,7 @@ namespace StickCloud.Misc
             return source.Exists;
         }
 
-        public bool TagetExists()
+        public bool TargetExists()
         {
             return target.Exists;
         }

@@ -177,9 +177,9 @@ namespace StickCloud {
                 {
                     string[] syncTabSettings = this.syncConfig.ElementAt<string[]>(i);
                     allUnchanged &= (syncTabSettings[0].Equals(name) 
-                        && Misc.Misc.PathChangedExceptRoot(syncTabSettings[1], sourceVolume)
+                        && Misc.Misc.PathEqualsExceptRoot(syncTabSettings[1], sourceVolume)
                         && syncTabSettings[2].Equals(sourceFolder)
-                        && Misc.Misc.PathChangedExceptRoot(syncTabSettings[3], targetVolume)
+                        && Misc.Misc.PathEqualsExceptRoot(syncTabSettings[3], targetVolume)
                         && syncTabSettings[4].Equals(targetFolder));
                 }
 

@@ -81,7 +81,7 @@ namespace StickCloud.Tests
                 SyncFileTree older = SyncFileTree.Create(folder.Source.TrimEnd(Path.DirectorySeparatorChar), folder.Target, (path) => { });
 
                 SyncFileTree alike = Assert.Single(older.GetChildren().Values);
-                Assert.True(alike.SourceExists() && alike.TagetExists());
+                Assert.True(alike.SourceExists() && alike.TargetExists());
                 Assert.Equal(SyncMode.NoSync, older.GetSyncMode());
             }
         }

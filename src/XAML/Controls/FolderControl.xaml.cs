@@ -73,7 +73,7 @@ namespace StickCloud.XAML.Controls{
           ShowChildrenCheckBox.IsChecked = false;
         }
         // Set the icons, which indicate if any synchronization needs to be done
-        if(sft.SourceExists() && sft.TagetExists()){
+        if(sft.SourceExists() && sft.TargetExists()){
           // This folder does not need sync, if no file below needs sync
           if(sft.GetDefaultSyncMode() == SyncMode.NoSync || this.sft.GetFolderCount() + this.sft.GetFileCount() == 0){
             // A folder whose default mode is NoSync, or which has no entries, cannot be synced.
@@ -107,7 +107,7 @@ namespace StickCloud.XAML.Controls{
         ShowChildrenCheckBox.Visibility = Visibility.Collapsed;
         ChildrenCountLabel.Text = "";
         // Set the icons, which indicate if any synchronization needs to be done
-        if(sft.SourceExists() && sft.TagetExists()){
+        if(sft.SourceExists() && sft.TargetExists()){
           // These casts rely on a non-directory node holding FileInfo objects for both sides.
           FileInfo source = (FileInfo)sft.GetSource();
           FileInfo target = (FileInfo)sft.GetTarget();
