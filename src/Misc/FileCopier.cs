@@ -61,15 +61,15 @@ namespace StickCloud.Misc
                     transferRateCalculator.Add(new TransferData(sourceFile.FullName, read.Length));
                     fileObserver.SetFiles(sourceFile, DestFile);
 
-                    bool error = false;
-                    // error becomes true both on success and when the user answers No. Only Yes
+                    bool done = false;
+                    // done becomes true both on success and when the user answers No. Only Yes
                     // repeats CopyTo.
-                    while (!error)
+                    while (!done)
                     {
                         try
                         {
                             read.CopyTo(write);
-                            error = true;
+                            done = true;
                         }
                         // A full drive fails the write with an IOException.
                         catch (IOException e)
@@ -77,7 +77,7 @@ namespace StickCloud.Misc
                             MessageBoxResult ret = MessageBox.Show("Not enough memory available. Please free some space on the following drive: " + System.IO.Path.GetPathRoot(DestFile.FullName) + "\nTry again?", "Error", MessageBoxButton.YesNo);
                             if (ret == MessageBoxResult.No)
                             {
-                                error = true;
+                                done = true;
                             }
                         }
                     }

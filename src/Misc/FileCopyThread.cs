@@ -82,8 +82,8 @@ namespace StickCloud.Misc
             if (shouldStop)
                 return;
 
-            SyncMode tsm = sft.GetSyncMode();
-            if (tsm == SyncMode.NoSync)
+            SyncMode syncMode = sft.GetSyncMode();
+            if (syncMode == SyncMode.NoSync)
                 return;
             // Set only after a recursive delete succeeds. The removed side has no children left,
             // so visiting them is skipped.
@@ -95,7 +95,7 @@ namespace StickCloud.Misc
                 DirectoryInfo source = (DirectoryInfo)sft.GetSource();
                 DirectoryInfo target = (DirectoryInfo)sft.GetTarget();
 
-                if (tsm == SyncMode.SourceToTarget)
+                if (syncMode == SyncMode.SourceToTarget)
                 {
                     if (source.Exists)
                     {
@@ -121,7 +121,7 @@ namespace StickCloud.Misc
                         }
                     }
                 }
-                else if (tsm == SyncMode.TargetToSource)
+                else if (syncMode == SyncMode.TargetToSource)
                 {
                     if (target.Exists)
                     {
@@ -149,7 +149,7 @@ namespace StickCloud.Misc
             {
                 FileInfo source = (FileInfo)sft.GetSource();
                 FileInfo target = (FileInfo)sft.GetTarget();
-                if (tsm == SyncMode.SourceToTarget)
+                if (syncMode == SyncMode.SourceToTarget)
                 {
 
                     // A missing source file means the target copy is removed, mirroring the
@@ -173,7 +173,7 @@ namespace StickCloud.Misc
                     }
                 }
 
-                if (tsm == SyncMode.TargetToSource)
+                if (syncMode == SyncMode.TargetToSource)
                 {
                     if (target.Exists)
                         fileCopier.Copy(target, source);
@@ -244,7 +244,6 @@ namespace StickCloud.Misc
             // the bytes written so far, and totalTransferred is finished files plus the current
             // file's written bytes.
             long totalTransferred = transferRateCalculator.GetTransferredSize() + size;
-            double totalDone = (100.0 * transferredSize) / this.size;
             totalTransferChanged(this.size, totalTransferred);
         }
     }

@@ -237,7 +237,6 @@ namespace StickCloud.Misc.Transfer
         /// </summary>
         public double GetBalancedTransferRate(long size, long transferred, string filename)
         {
-            int interval = this.GetCorrespondingInterval(size);
             TransferData transferData = this.ElementByPath(filename);
             double currRate = transferData.GetRate(transferred);
             long duration = transferData.GetDuration();

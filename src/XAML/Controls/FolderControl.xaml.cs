@@ -113,7 +113,7 @@ namespace StickCloud.XAML.Controls{
           FileInfo target = (FileInfo)sft.GetTarget();
           // Length difference in bytes, source minus target. For example, 1200 - 1000 = 200 shows
           // the arrow towards the target.
-          long timeDifference = source.Length - target.Length;
+          long sizeDifference = source.Length - target.Length;
           // A positive value is shown as "source updated" with the arrow to the target. A negative
           // value points to the source. Zero shows no time icon.
           long manipulationTimeDifference = sft.GetManipulationTimeDifference();
@@ -128,10 +128,10 @@ namespace StickCloud.XAML.Controls{
                                                   "Target: " + target.LastWriteTime.ToShortDateString() + " " + target.LastWriteTime.ToLongTimeString());
           }
           // The size has been changed
-          if(timeDifference != 0){
-            SyncTo2.Source = new BitmapImage(new Uri(timeDifference > 0 ? SYNC_IMAGE_TO_TARGET : SYNC_IMAGE_TO_SOURCE, UriKind.RelativeOrAbsolute));
+          if(sizeDifference != 0){
+            SyncTo2.Source = new BitmapImage(new Uri(sizeDifference > 0 ? SYNC_IMAGE_TO_TARGET : SYNC_IMAGE_TO_SOURCE, UriKind.RelativeOrAbsolute));
             SyncTo2Reason.Source = new BitmapImage(new Uri(SYNC_IMAGE_REASON_BIGGER, UriKind.RelativeOrAbsolute));
-            SyncTo2Reason.ToolTip = createToolTip("The " + (timeDifference > 0 ? "source" : "target") + " file is bigger.\n" +
+            SyncTo2Reason.ToolTip = createToolTip("The " + (sizeDifference > 0 ? "source" : "target") + " file is bigger.\n" +
                                                   "Source:" + Misc.Misc.SizeToString(source.Length, 2) + "\n" +
                                                   "Target:" + Misc.Misc.SizeToString(target.Length, 2));
           }
