@@ -310,12 +310,12 @@ namespace StickCloud.Misc {
 
             // If one tree is a File, then it is explicit File in both folders
             if (sourcePath is DirectoryInfo && targetPath is DirectoryInfo) {
-                this.source = (DirectoryInfo)sourcePath;
-                this.target = (DirectoryInfo)targetPath;
+                this.source = sourcePath;
+                this.target = targetPath;
                 hasSyncMode = false;
             } else if (sourcePath is FileInfo && targetPath is FileInfo) {
-                this.source = (FileInfo)sourcePath;
-                this.target = (FileInfo)targetPath;
+                this.source = sourcePath;
+                this.target = targetPath;
                 // This must run after source and target are assigned, because
                 // GetManipulationTimeDifference reads the fields, not the parameters.
                 defaultSyncMode = getDefaultFileSync((FileInfo)sourcePath, (FileInfo)targetPath);

@@ -38,8 +38,8 @@ namespace StickCloud.Misc
             this.sourceRoot = sourceRoot.FullName;
             if (sourcePath is DirectoryInfo && targetPath is DirectoryInfo)
             {
-                source = (DirectoryInfo)sourcePath;
-                target = (DirectoryInfo)targetPath;
+                source = sourcePath;
+                target = targetPath;
 
                 // Relative keys are cut from FullName at the root's length. For example, root
                 // "C:\Data\" and "C:\Data\a\b.txt" give "a\b.txt". Source and target keys match
@@ -137,8 +137,8 @@ namespace StickCloud.Misc
             }
             else if (sourcePath is FileInfo && targetPath is FileInfo)
             {
-                source = (FileInfo)sourcePath;
-                target = (FileInfo)targetPath;
+                source = sourcePath;
+                target = targetPath;
 
                 defaultSyncMode = getDefaultFileSync((FileInfo)sourcePath, (FileInfo)targetPath);
                 userdefinedSyncMode = defaultSyncMode;
@@ -249,7 +249,7 @@ namespace StickCloud.Misc
         {
             string otherPath = getOtherFilePath(sourceRoot, sourcePath, targetRoot);
 
-            return sourcePath is FileInfo ? (FileSystemInfo)new FileInfo(otherPath) : (FileSystemInfo)new DirectoryInfo(otherPath);
+            return sourcePath is FileInfo ? (FileSystemInfo)new FileInfo(otherPath) : new DirectoryInfo(otherPath);
         }
 
         private string getOtherFilePath(DirectoryInfo sourceRoot, FileSystemInfo sourcePath, DirectoryInfo targetRoot)

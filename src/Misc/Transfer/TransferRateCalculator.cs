@@ -306,9 +306,9 @@ namespace StickCloud.Misc.Transfer
             this.duration += transferData.GetDuration();
 
             // Durations are summed, so transfers that overlap in time lower this rate.
-            this.rate = this.duration != 0 ? (double)this.transferredSize / ((double)this.duration / 1000) : 0;
+            this.rate = this.duration != 0 ? this.transferredSize / ((double)this.duration / 1000) : 0;
 
-            double currentRate = (double)transferData.GetSize() / (transferData.GetDuration() > 0 ? (double)transferData.GetDuration() / 1000 : 1);
+            double currentRate = transferData.GetSize() / (transferData.GetDuration() > 0 ? (double)transferData.GetDuration() / 1000 : 1);
             
             // Exponential smoothing in which each finished file contributes 20%. For example, 0
             // followed by a 10 MB/s file gives 2 MB/s.
