@@ -68,20 +68,20 @@ namespace StickCloud.Misc {
                 children.Clear();
 
                 // Init stack structure for iterative algorithm
-                Stack<IterativeSyncFileTree> pTreesLeft1 = new Stack<IterativeSyncFileTree>();
-                pTreesLeft1.Push(this);
+                Stack<IterativeSyncFileTree> foldersToScan = new Stack<IterativeSyncFileTree>();
+                foldersToScan.Push(this);
 
                 // Error log
                 string logString = "";
 
                 // Iteratively finish each part of the Stack structure
-                while (!shouldStop && pTreesLeft1.Count() > 0) {
+                while (!shouldStop && foldersToScan.Count() > 0) {
 
                     // Paths of current file/folder to examine
-                    IterativeSyncFileTree currentFile = pTreesLeft1.Pop();
+                    IterativeSyncFileTree currentFolder = foldersToScan.Pop();
                     // Only directories are pushed, so these casts hold for every popped node.
-                    DirectoryInfo curSource = (DirectoryInfo)currentFile.GetSource();
-                    DirectoryInfo curTarget = (DirectoryInfo)currentFile.GetTarget();
+                    DirectoryInfo curSource = (DirectoryInfo)currentFolder.GetSource();
+                    DirectoryInfo curTarget = (DirectoryInfo)currentFolder.GetTarget();
 
                     // Call changed callback event
                     onProgressChanged("Scanning " + curSource.FullName.Substring(sourceDirStringLength));
@@ -173,7 +173,7 @@ namespace StickCloud.Misc {
                     }
 
                     // Iterate over combinated files
-                    foreach (FileSystemInfo[] pTrees in combinedFolderContents.Values) {
+                    foreach (FileSystemInfo[] pair in combinedFolderContents.Values) {
 
                         // If we are already closed, don't bother refreshing any data anymore
                         if (shouldStop) {
@@ -191,30 +191,30 @@ namespace StickCloud.Misc {
                         // get the other target to create the SyncFileTree
 
                         // Source and Target
-                        if (pTrees[0] != null && pTrees[1] != null) {
+                        if (pair[0] != null && pair[1] != null) {
                             // A file on one side and a folder on the other can't be paired. That
                             // entry is logged and skipped.
-                            if (pTrees[0].GetType() != pTrees[1].GetType()) {
-                                logString += "Could not pair file and directory: " + pTrees[0].FullName + "\r\n";
+                            if (pair[0].GetType() != pair[1].GetType()) {
+                                logString += "Could not pair file and directory: " + pair[0].FullName + "\r\n";
                                 continue;
                             }
-                            rPath = pTrees[0].FullName.Substring(sourceDirStringLength);
-                            child = new IterativeSyncFileTree(pTrees[0], pTrees[1], currentFile);
+                            rPath = pair[0].FullName.Substring(sourceDirStringLength);
+                            child = new IterativeSyncFileTree(pair[0], pair[1], currentFolder);
                         }
 
                         // Target, but no source
-                        else if (pTrees[0] == null) {
-                            rPath = pTrees[1].FullName.Substring(targetDirStringLength);
+                        else if (pair[0] == null) {
+                            rPath = pair[1].FullName.Substring(targetDirStringLength);
                             // The missing counterpart is built as a non-existing path of the same
                             // kind, so every node always holds both sides and Exists tells which
                             // one is real.
-                            child = new IterativeSyncFileTree(getOtherFile(target, pTrees[1], source), pTrees[1], currentFile);
+                            child = new IterativeSyncFileTree(getOtherFile(target, pair[1], source), pair[1], currentFolder);
                         }
 
                         // Source, but no target
-                        else if (pTrees[1] == null) {
-                            rPath = pTrees[0].FullName.Substring(sourceDirStringLength);
-                            child = new IterativeSyncFileTree(pTrees[0], getOtherFile(source, pTrees[0], target), currentFile);
+                        else if (pair[1] == null) {
+                            rPath = pair[0].FullName.Substring(sourceDirStringLength);
+                            child = new IterativeSyncFileTree(pair[0], getOtherFile(source, pair[0], target), currentFolder);
                         }
 
                         // This must not happen
@@ -229,11 +229,11 @@ namespace StickCloud.Misc {
                         child.updateSize();
 
                         // Append children
-                        currentFile.children.Add(rPath, child);
+                        currentFolder.children.Add(rPath, child);
 
                         // If we currently have a directory in the source folders,
                         // push it because we need to examine it further
-                        if (child.IsDirectory()) pTreesLeft1.Push(child);
+                        if (child.IsDirectory()) foldersToScan.Push(child);
                     }
                 }
 
@@ -241,19 +241,19 @@ namespace StickCloud.Misc {
                 // Step 2: Set default sync mode
                 //----------------------------------------------
                 // Init stack structure for iterative algorithm
-                Stack<IterativeSyncFileTree> pTreesLeft2 = new Stack<IterativeSyncFileTree>();
-                pTreesLeft2.Push(this);
+                Stack<IterativeSyncFileTree> foldersWithoutMode = new Stack<IterativeSyncFileTree>();
+                foldersWithoutMode.Push(this);
 
                 // Iteratively finish each part of the Stack structure
-                while (!shouldStop && pTreesLeft2.Count() > 0) {
-                    IterativeSyncFileTree currentFile = pTreesLeft2.Pop();
+                while (!shouldStop && foldersWithoutMode.Count() > 0) {
+                    IterativeSyncFileTree currentFolder = foldersWithoutMode.Pop();
 
                     // Call changed callback event
-                    onProgressChanged("Initializing synchronization for " + currentFile.source.FullName.Substring(sourceDirStringLength));
+                    onProgressChanged("Initializing synchronization for " + currentFolder.source.FullName.Substring(sourceDirStringLength));
 
                     // Filter children to get all directories which have not yet modes
                     IEnumerable<IterativeSyncFileTree> missingSyncModeDirs =
-                        from x in currentFile.children
+                        from x in currentFolder.children
                         where (x.Value.IsDirectory() && !x.Value.HasSyncMode())
                         select x.Value;
 
@@ -262,11 +262,11 @@ namespace StickCloud.Misc {
                         // This uses the children's modes, which are already set at this point.
                         // Files get theirs in the constructor and folders get theirs in earlier
                         // passes.
-                        currentFile.defaultSyncMode = currentFile.getDefaultFolderSync();
-                        currentFile.userdefinedSyncMode = currentFile.defaultSyncMode;
-                        currentFile.hasSyncMode = true;
-                        currentFile.updateSize();
-                        currentFile.updateCounts();
+                        currentFolder.defaultSyncMode = currentFolder.getDefaultFolderSync();
+                        currentFolder.userdefinedSyncMode = currentFolder.defaultSyncMode;
+                        currentFolder.hasSyncMode = true;
+                        currentFolder.updateSize();
+                        currentFolder.updateCounts();
                     }
 
                     // Else we need to push that folder back and set the modes of its childrens
@@ -276,9 +276,9 @@ namespace StickCloud.Misc {
                         // The folder is pushed back before its children, so it is popped again
                         // only after every child directory has a mode. Each pass resolves all
                         // pending children, so the loop ends.
-                        pTreesLeft2.Push(currentFile);
+                        foldersWithoutMode.Push(currentFolder);
                         foreach (IterativeSyncFileTree child in missingSyncModeDirs) {
-                            pTreesLeft2.Push(child);
+                            foldersWithoutMode.Push(child);
                         }
                     }
 
