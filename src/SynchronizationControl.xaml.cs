@@ -53,9 +53,9 @@ namespace StickCloud
             this.disabledSyncModes = disabledSyncModes;
         }
         
-        public void SetSyncModeChangedAction(Action<SyncMode> smca)
+        public void SetSyncModeChangedAction(Action<SyncMode> syncModeChangedAction)
         {
-            this.syncModeChangedAction = smca;
+            this.syncModeChangedAction = syncModeChangedAction;
         }
 
         /// <summary>
